@@ -21,14 +21,10 @@ namespace SecRMMToSCCMStatusMessages
         // Process
         public void Process(string stringSiteCode_in, string stringServerName_in, string stringUserName_in, string stringUserPassword_in)
         {
-            // Connect
-            Connect(stringSiteCode_in, stringServerName_in, stringUserName_in, stringUserPassword_in);
-
-            // Ensure connection
-            if (m_WqlConnectionManager != null)
+            // Connect, and ensure connection
+            if (Connect(stringSiteCode_in, stringServerName_in, stringUserName_in, stringUserPassword_in) != null)
             {
-                // Only runs when Connect succeeded; Connect returns null on a failure but leaves
-                // the field set if the constructor ran.
+                // Only runs when Connect succeeded; Connect returns null on a failure.
                 ProcessSecRMMStatusMessage();
             }   // end if
         }   // end Process

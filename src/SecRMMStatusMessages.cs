@@ -65,8 +65,7 @@ namespace SecRMMToSCCMStatusMessages
             catch (SmsException e)
             {
                 Console.WriteLine("Failed to Connect. Error: " + e.Message);
-                // Returns null, but the field keeps the unconnected manager, so callers that check
-                // the field still go on.
+                // Returns null, so callers go on only when the connection succeeded.
                 return null;
             }   // end catch
             catch (UnauthorizedAccessException e)
