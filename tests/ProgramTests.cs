@@ -104,7 +104,7 @@ namespace SecRMMToSCCMStatusMessages.Tests
         }
 
         [Fact]
-        public void Install_OnRemoteSiteServer_ConnectsWithTheTypedCredentials()
+        public void InstallAndUninstall_OnRemoteSiteServer_ConnectWithTheTypedCredentials()
         {
             // The password is typed without echo; a backspace takes back the last key.
             string output = Run("ABC\nsiteserver2\nadmin\nsecX\bret\r");
@@ -112,6 +112,9 @@ namespace SecRMMToSCCMStatusMessages.Tests
             Assert.Contains("Please enter the password:", output);
             Assert.Contains("******Got", output);
             AssertInstalled();
+
+            Assert.Contains("Removing secRMM", Run("ABC\nsiteserver2\nadmin\nsecret\r", "uninstall"));
+            Assert.DoesNotContain("secRMM", File.ReadAllText(repository));
         }
 
         [Fact]

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -15,14 +16,39 @@ namespace System.Management
         }
     }
 
+    public class ConnectionOptions
+    {
+        public string Username { get; set; }
+        public string Password { get; set; }
+    }
+
     public class ManagementScope
     {
         // The namespace path without the leading \\server, which is not routed on.
         internal readonly string NamespacePath;
+        readonly string server;
+        readonly ConnectionOptions options;
 
-        public ManagementScope(string path)
+        public ManagementScope(string path) : this(path, null)
+        {
+        }
+
+        public ManagementScope(string path, ConnectionOptions options)
         {
             NamespacePath = Regex.Replace(path, @"^\\\\[^\\]*\\", "");
+            server = Regex.Match(path, @"^\\\\([^\\]*)\\").Groups[1].Value;
+            this.options = options;
+        }
+
+        // The program's own identity has no rights on another server, so a connection there must
+        // carry a user name; no password is checked.
+        internal void CheckAccess()
+        {
+            bool local = server == "" || server == "." || string.Equals(server, Dns.GetHostName(), StringComparison.OrdinalIgnoreCase);
+            if (!local && (options == null || string.IsNullOrEmpty(options.Username)))
+            {
+                throw new ManagementException("Access denied to " + server + ".");
+            }
         }
     }
 
@@ -75,6 +101,7 @@ namespace System.Management
 
         public IEnumerable<ManagementObject> Get()
         {
+            scope.CheckAccess();
             XElement space = Repository.FindNamespace(Repository.Load(), scope.NamespacePath);
             if (space == null)
             {
