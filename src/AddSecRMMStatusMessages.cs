@@ -169,18 +169,18 @@ namespace SecRMMToSCCMStatusMessages
                                 {
                                     if (managementbaseobjectRegMultiStringList["ItemType"] != null)
                                     {
-                                        // ItemType is copied only when present; ValueName and
-                                        // KeyPath below are not checked and throw if null.
+                                        // ItemType is copied only when present; a null ValueName
+                                        // or KeyPath is copied as null.
                                         iresultobjectSMS_Client_Reg_MultiString_List["ItemType"].StringValue = managementbaseobjectRegMultiStringList["ItemType"].ToString();
                                     }   // end if
-                                    iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue = managementbaseobjectRegMultiStringList["ValueName"].ToString() as string;
-                                    iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue = managementbaseobjectRegMultiStringList["KeyPath"].ToString() as string;
+                                    iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue = managementbaseobjectRegMultiStringList["ValueName"] as string;
+                                    iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue = managementbaseobjectRegMultiStringList["KeyPath"] as string;
                                     iresultobjectSMS_Client_Reg_MultiString_List["ValueStrings"].StringArrayValue = (string[])managementbaseobjectRegMultiStringList["ValueStrings"];
 
-                                    // The top-level "Status Modules" list has an empty KeyPath;
-                                    // entries under a module key have a KeyPath such as "Status
-                                    // Module: x".
-                                    if (iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue.Trim().Length == 0 && iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue == "Status Modules")
+                                    // The top-level "Status Modules" list has an empty or missing
+                                    // KeyPath; entries under a module key have a KeyPath such as
+                                    // "Status Module: x".
+                                    if (string.IsNullOrWhiteSpace(iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue) && iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue == "Status Modules")
                                     {
                                         Console.WriteLine("Processing RegMultiStringLists item with ValueName of 'Status Modules'...");
 

@@ -219,14 +219,13 @@ namespace SecRMMToSCCMStatusMessages
                                         {
                                             iresultobjectSMS_Client_Reg_MultiString_List["ItemType"].StringValue = managementbaseobjectRegMultiStringList["ItemType"].ToString();
                                         }   // end if
-                                        iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue = managementbaseobjectRegMultiStringList["ValueName"].ToString() as string;
-                                        // KeyPath is read again here without a null check, even
-                                        // though it was checked above.
-                                        iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue = managementbaseobjectRegMultiStringList["KeyPath"].ToString() as string;
+                                        // A null ValueName or KeyPath is copied as null.
+                                        iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue = managementbaseobjectRegMultiStringList["ValueName"] as string;
+                                        iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue = managementbaseobjectRegMultiStringList["KeyPath"] as string;
                                         iresultobjectSMS_Client_Reg_MultiString_List["ValueStrings"].StringArrayValue = (string[])managementbaseobjectRegMultiStringList["ValueStrings"];
 
                                         // Find secRMM values
-                                        if (iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue.Trim().Length == 0 && iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue == "Status Modules")
+                                        if (string.IsNullOrWhiteSpace(iresultobjectSMS_Client_Reg_MultiString_List["KeyPath"].StringValue) && iresultobjectSMS_Client_Reg_MultiString_List["ValueName"].StringValue == "Status Modules")
                                         {
                                             Console.WriteLine("Processing RegMultiStringLists item with ValueName of 'Status Modules'...");
 

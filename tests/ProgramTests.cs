@@ -18,7 +18,7 @@ namespace SecRMMToSCCMStatusMessages.Tests
     {
         const string SiteServerMarker = "/smsmsgs";
         const string StatusModulesInstance = "//instance[string[@name='ClientConfigName']='Status Modules']";
-        const string StatusModulesList = StatusModulesInstance + "/instances[@name='RegMultiStringLists']/instance[string[@name='KeyPath']='']/strings/value";
+        const string StatusModulesList = StatusModulesInstance + "/instances[@name='RegMultiStringLists']/instance[string[@name='ValueName']='Status Modules']/strings/value";
         const string SecRMMComponents = StatusModulesInstance + "/instances[@name='RegMultiStringLists']/instance[string[@name='KeyPath']='Status Module: secRMM'][string[@name='ValueName']='Components']/strings/value";
         const string SecRMMPropertyList = StatusModulesInstance + "/instances[@name='PropertyLists']/instance[string[@name='PropertyListName']='Status Module: secRMM']/strings/value";
 
@@ -94,6 +94,8 @@ namespace SecRMMToSCCMStatusMessages.Tests
         [Fact]
         public void Uninstall_AfterInstall_RemovesTheModuleAndKeepsTheOthers()
         {
+            // A missing KeyPath, as on the top-level list here, counts as an empty one.
+            File.WriteAllText(repository, sample.Replace("<string name=\"KeyPath\"></string>", ""));
             Run("ABC\n.\n");
 
             Assert.Contains("Removing secRMM", Run("ABC\n.\n", "uninstall"));
