@@ -286,10 +286,10 @@ namespace SecRMMToSCCMStatusMessages
             }
             catch (ManagementException e)
             {
-                // ManagementException is logged and not rethrown, so the caller goes on as if the
-                // removal had worked.
+                // Rethrow after logging so a failed query or write is not reported as success.
                 Console.WriteLine("A Management Exception occurred in CallWMIDirectToRemoveSecRMMToRegMultiStringListStatusModules.");
                 Console.WriteLine(e.Message);
+                throw;
             }   // end catch
 
             return intWMIItem;
