@@ -59,7 +59,7 @@ namespace SecRMMToSCCMStatusMessages
         {
             // These defaults are overwritten by the prompts below.
             string stringServerName = ".";
-            string stringServerNameForConnection = ".";
+            string stringServerNameForValidation = ".";
             string stringUserName = "";
             string stringUserPassword = "";
             string stringSiteCode;
@@ -77,7 +77,7 @@ namespace SecRMMToSCCMStatusMessages
             // Check local vs remote
             if (stringServerName == ".")
             {
-                stringServerNameForConnection = stringServerName;
+                stringServerNameForValidation = stringServerName;
                 // "." is kept for validation, but the connection gets the host name, because
                 // Connect compares it with Dns.GetHostName to pick a local connection without
                 // credentials.
@@ -90,7 +90,7 @@ namespace SecRMMToSCCMStatusMessages
             }   // end if
             else
             {
-                stringServerNameForConnection = stringServerName;
+                stringServerNameForValidation = stringServerName;
 
                 // Get credentials
                 Console.WriteLine("Please enter the user name: ");
@@ -102,7 +102,7 @@ namespace SecRMMToSCCMStatusMessages
 
             // Validation uses "." rather than the resolved host name, so a local run needs no
             // credentials.
-            if (ValidInputData(stringSiteCode, stringServerNameForConnection, stringUserName, stringUserPassword))
+            if (ValidInputData(stringSiteCode, stringServerNameForValidation, stringUserName, stringUserPassword))
             {
                 if (stringFunction_in == m_stringInstallParameterValue)
                 {
