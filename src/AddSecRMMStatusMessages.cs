@@ -185,8 +185,7 @@ namespace SecRMMToSCCMStatusMessages
                                         Console.WriteLine("Processing RegMultiStringLists item with ValueName of 'Status Modules'...");
 
                                         bool blnSecRMMAlreadyExists = false;
-                                        string[] stringArrayCurrentValueStrings = null;
-                                        stringArrayCurrentValueStrings = iresultobjectSMS_Client_Reg_MultiString_List["ValueStrings"].StringArrayValue;
+                                        string[] stringArrayCurrentValueStrings = iresultobjectSMS_Client_Reg_MultiString_List["ValueStrings"].StringArrayValue;
                                         // The comparison is exact and case-sensitive.
                                         foreach (string stringValueString in stringArrayCurrentValueStrings)
                                         {

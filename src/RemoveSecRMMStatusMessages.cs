@@ -230,8 +230,7 @@ namespace SecRMMToSCCMStatusMessages
                                             Console.WriteLine("Processing RegMultiStringLists item with ValueName of 'Status Modules'...");
 
                                             bool blnSecRMMExists = false;
-                                            string[] stringArrayCurrentValueStrings = null;
-                                            stringArrayCurrentValueStrings = iresultobjectSMS_Client_Reg_MultiString_List["ValueStrings"].StringArrayValue;
+                                            string[] stringArrayCurrentValueStrings = iresultobjectSMS_Client_Reg_MultiString_List["ValueStrings"].StringArrayValue;
                                             foreach (string stringValueString in stringArrayCurrentValueStrings)
                                             {
                                                 Console.WriteLine(stringValueString);
