@@ -125,14 +125,7 @@ namespace SecRMMToSCCMStatusMessages
             int intWMIItem = 0;
 
             // Uses the typed server name; in the local case Program passes the host name, not ".".
-            // As in Connect, the given credentials are used only for a remote server.
-            ConnectionOptions connectionoptionsSMS = new ConnectionOptions();
-            if (System.Net.Dns.GetHostName().ToUpper() != m_stringServerName.ToUpper())
-            {
-                connectionoptionsSMS.Username = m_stringUserName;
-                connectionoptionsSMS.Password = m_stringUserPassword;
-            }   // end if
-            ManagementScope managementscopeSMS = new ManagementScope("\\\\" + m_stringServerName + "\\root\\SMS\\Site_" + m_stringSiteCode, connectionoptionsSMS);
+            ManagementScope managementscopeSMS = new ManagementScope("\\\\" + m_stringServerName + "\\root\\SMS\\Site_" + m_stringSiteCode, CreateConnectionOptions());
             // Same filter as phase 1 so both phases see the same instances. The site code was
             // checked to be three letters or digits before it reaches this string.
             SelectQuery selectqueryCOMPONENTS = new SelectQuery("SELECT * FROM SMS_SCI_ClientConfig WHERE ClientConfigName = 'Status Modules' AND SiteCode = '" + m_stringSiteCode + "'");

@@ -152,15 +152,8 @@ namespace SecRMMToSCCMStatusMessages
             // the return value.
             int intWMIItem = 0;
 
-            // Same scope as the add path: as in Connect, the given credentials are used only for a
-            // remote server.
-            ConnectionOptions connectionoptionsSMS = new ConnectionOptions();
-            if (System.Net.Dns.GetHostName().ToUpper() != m_stringServerName.ToUpper())
-            {
-                connectionoptionsSMS.Username = m_stringUserName;
-                connectionoptionsSMS.Password = m_stringUserPassword;
-            }   // end if
-            ManagementScope managementscopeSMS = new ManagementScope(@"\\" + m_stringServerName + @"\root\SMS\Site_" + m_stringSiteCode, connectionoptionsSMS);
+            // Same scope and credentials as the add path.
+            ManagementScope managementscopeSMS = new ManagementScope(@"\\" + m_stringServerName + @"\root\SMS\Site_" + m_stringSiteCode, CreateConnectionOptions());
             // The site code was checked to be three letters or digits before it reaches this
             // string.
             SelectQuery selectqueryCOMPONENTS = new SelectQuery(@"SELECT * FROM SMS_SCI_ClientConfig WHERE ClientConfigName = 'Status Modules' AND SiteCode = '" + m_stringSiteCode + "'");

@@ -75,6 +75,20 @@ namespace SecRMMToSCCMStatusMessages
             }   // end catch
         }   // end Connect
 
+        // CreateConnectionOptions
+        protected ConnectionOptions CreateConnectionOptions()
+        {
+            // As in Connect, the given credentials are used only for a remote server.
+            ConnectionOptions connectionoptionsSMS = new ConnectionOptions();
+            if (System.Net.Dns.GetHostName().ToUpper() != m_stringServerName.ToUpper())
+            {
+                connectionoptionsSMS.Username = m_stringUserName;
+                connectionoptionsSMS.Password = m_stringUserPassword;
+            }   // end if
+
+            return connectionoptionsSMS;
+        }   // end CreateConnectionOptions
+
         // GetScfEmbeddedPropertyList
         protected bool GetScfEmbeddedPropertyList(IResultObject IResultObject_in, string stringPropertyListName_in, out ArrayList ArrayList_out)
         {
